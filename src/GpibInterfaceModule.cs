@@ -660,7 +660,7 @@ namespace Agilent.B1500.GpibInterface
 					string prefix = string.Empty;
 					string postfix = string.Empty;
 
-					if (StringExtractor.ExtractNumber(result, out val, out prefix, out postfix))
+					if (StringExtractor.ExtractNumber(result, ref val, ref prefix, ref postfix))
 					{
 						setValueToPool(valueCountOutput, 1);
 						setValueToPool(readValueOutput, val);
@@ -799,7 +799,7 @@ namespace Agilent.B1500.GpibInterface
 					string prefix = string.Empty;
 					string postfix = string.Empty;
 
-					if (StringExtractor.ExtractNumber(result, out val, out prefix, out postfix))
+					if (StringExtractor.ExtractNumber(result, ref val, ref prefix, ref postfix))
 					{
 						setValueToPool(valueCountOutput, 1);
 						setValueToPool(readValueOutput, val);
