@@ -234,13 +234,9 @@ namespace Agilent.B1500.Scripting
 				expect(')');
 				return new NumericType(function.Call(argument));
 			}
-			if (found is Program.Variable)
+			if (found is Program.NamedValue)
 			{
-				return ((Program.Variable)found).Data;
-			}
-			if (found is Program.Constant)
-			{
-				return ((Program.Constant)found).Data;
+				return ((Program.NamedValue)found).Data;
 			}
 			throw new ScriptingException(@"Unknown name: " + name);
 		}
@@ -372,8 +368,7 @@ namespace Agilent.B1500.Scripting.Program
 		{
 			return filter(delegate(IIdentifiableScriptObject o)
 			{
-				ScriptDataType data = (o is Variable) ? ((Variable)o).Data : (o is Constant) ? ((Constant)o).Data : null;
-				return objectType.IsInstanceOfType(o) && dataType.IsInstanceOfType(data);
+				return objectType.IsInstanceOfType(o) && o is NamedValue && dataType.IsInstanceOfType(((NamedValue)o).Data);
 			});
 		}
 
@@ -389,11 +384,11 @@ namespace Agilent.B1500.Scripting.Program
 	}
 
 	/// <summary>
-	/// A named value that scripts and plug-ins can change.
+	/// A script object that holds a value: a Variable or a Constant.
 	/// </summary>
-	public class Variable : IIdentifiableScriptObject
+	public abstract class NamedValue : IIdentifiableScriptObject
 	{
-		public Variable(string label, ScriptDataType data)
+		protected NamedValue(string label, ScriptDataType data)
 		{
 			this.label = label;
 			this.data = data;
@@ -412,45 +407,35 @@ namespace Agilent.B1500.Scripting.Program
 		public object DoEvaluation()
 		{
 			return this.data.DoEvaluation();
+		}
+
+		private readonly string label;
+		protected ScriptDataType data;
+	}
+
+	/// <summary>
+	/// A named value that scripts and plug-ins can change.
+	/// </summary>
+	public class Variable : NamedValue
+	{
+		public Variable(string label, ScriptDataType data) : base(label, data)
+		{
 		}
 
 		public void Assign(ScriptDataType data)
 		{
 			this.data = data;
 		}
-
-		private readonly string label;
-		private ScriptDataType data;
 	}
 
 	/// <summary>
 	/// A named value that cannot be changed.
 	/// </summary>
-	public class Constant : IIdentifiableScriptObject
+	public class Constant : NamedValue
 	{
-		public Constant(string label, ScriptDataType data)
+		public Constant(string label, ScriptDataType data) : base(label, data)
 		{
-			this.label = label;
-			this.data = data;
 		}
-
-		public string Label
-		{
-			get { return this.label; }
-		}
-
-		public ScriptDataType Data
-		{
-			get { return this.data; }
-		}
-
-		public object DoEvaluation()
-		{
-			return this.data.DoEvaluation();
-		}
-
-		private readonly string label;
-		private readonly ScriptDataType data;
 	}
 
 	/// <summary>
