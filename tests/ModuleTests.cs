@@ -110,13 +110,8 @@ namespace GpibInterface.Tests
 		{
 			string bus = NewBus();
 			Send(bus, "2", "READY");
-			ReadStatusByteOperation stb = On(new ReadStatusByteOperation(), bus, "2");
-			stb.ReadStatusByteOpeSet.StatusByteOutput = "B";
-			IdentifiableScriptObjectPool pool = Pool("B=0");
 
-			Module(stb).Run(pool);
-
-			Assert.Equal("B=16", Show(pool, "B"));
+			Assert.Equal("B=16", StatusByte(bus, "2"));
 		}
 
 		[Fact]
@@ -124,14 +119,21 @@ namespace GpibInterface.Tests
 		{
 			string bus = NewBus();
 			Send(bus, "3", "STALE");
-			ReadStatusByteOperation stb = On(new ReadStatusByteOperation(), bus, "3");
-			stb.ReadStatusByteOpeSet.StatusByteOutput = "B";
-			IdentifiableScriptObjectPool pool = Pool("B=1");
 
 			Assert.Equal("gpib" + bus + ",3: device clear", Trace(On(new ClearOperation(), bus, "3")));
-			Module(stb).Run(pool);
+			Assert.Equal("B=0", StatusByte(bus, "3"));
+		}
 
-			Assert.Equal("B=0", Show(pool, "B"));
+		/// <summary>
+		/// Runs a read status byte operation and shows the byte it stored.
+		/// </summary>
+		private static string StatusByte(string bus, string address)
+		{
+			ReadStatusByteOperation stb = On(new ReadStatusByteOperation(), bus, address);
+			stb.ReadStatusByteOpeSet.StatusByteOutput = "B";
+			IdentifiableScriptObjectPool pool = Pool("B=-1");
+			Module(stb).Run(pool);
+			return Show(pool, "B");
 		}
 
 		[Theory]
