@@ -298,7 +298,9 @@ namespace Agilent.B1500.GpibInterface
             {
 				// Write and read share one session, so the response is read on the same handle
 				// right after the command.
+				io.Timeout = Default.WriteTimeout;
 				io.Write( writeString, GetWriteTerminatorString(), GetWriteEOIState() );
+				io.Timeout = this.Timeout;
 				result = io.Read();
 				this.readTerminated = HasReadTerminator( result );
             }
@@ -321,7 +323,9 @@ namespace Agilent.B1500.GpibInterface
 			{
 				using (GpibSiclIO io = CreateIO())
 				{
+					io.Timeout = Default.WriteTimeout;
 					io.Write( writeString, GetWriteTerminatorString(), GetWriteEOIState() );
+					io.Timeout = this.Timeout;
 					result = io.Read( count );
 					this.readTerminated = HasReadTerminator( result );
 				}
@@ -348,8 +352,8 @@ namespace Agilent.B1500.GpibInterface
 		private GpibSiclIO CreateIO()
 		{
 			GpibSiclIO io = new GpibSiclIO( resourceName );
-			// The configured timeout applies to reads; Write overrides it with the fixed write
-			// timeout.
+			// The configured timeout applies to reads; Write and Query override it with the fixed
+			// write timeout while they write.
 			io.Timeout = this.Timeout;
 			io.TermType = readTerminator;
 

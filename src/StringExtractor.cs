@@ -55,7 +55,7 @@ namespace Agilent.B1500.GpibInterface
 
 		private string[] splitString(string str, string delimiters)
 		{
-			string[] chunks_ = str.Split(delimiters.ToCharArray());
+			string[] chunks_ = delimiters.Length > 0 ? str.Split(delimiters.ToCharArray()) : new string[] { str };
 
 			for (int i = 0; i < chunks_.Length; i++)
 			{

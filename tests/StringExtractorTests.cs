@@ -7,7 +7,8 @@ namespace GpibInterface.Tests
 	public class StringExtractorTests
 	{
 		/// <summary>
-		/// Newlines join every non-empty delimiter set; the characters of a number leave it.
+		/// Newlines join every non-empty delimiter set; the characters of a number leave it. No set
+		/// splits nothing, not even at white space.
 		/// </summary>
 		[Theory]
 		[InlineData(",", ",\r\n")]
@@ -16,7 +17,10 @@ namespace GpibInterface.Tests
 		[InlineData(null, "")]
 		public void DelimitersKeepNumbersWhole(string delimiters, string expected)
 		{
-			Assert.Equal(expected, new StringExtractor("x", delimiters).Delimiters);
+			StringExtractor extractor = new StringExtractor(" x y ", delimiters);
+
+			Assert.Equal(expected, extractor.Delimiters);
+			Assert.Equal(new string[] { "x y" }, extractor.Chunks);
 		}
 
 		[Fact]
